@@ -284,7 +284,7 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
     /// </summary>
     private IndicadoresPulverizacao indicadoresOutrasSecoesDeTrabalho = new IndicadoresPulverizacao();
 
-    protected IdentidadeTipoAplicacao IdentidadeTipoAplicacao
+    protected static IdentidadeTipoAplicacao IdentidadeTipoAplicacao
         => FabricaIdentidadeTipoAplicacao.Pulverizacao;
 
     public void SetPerspectiveMode(bool perspectiveMode)
@@ -311,6 +311,16 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
         }
 
         NavigationMode = navigationMode;
+    }
+
+    /// <summary>
+    /// Sends the live parameters to the controller, as the device change does with the
+    /// configuration's collection.
+    /// </summary>
+    public Task AlterarParametrosPulverizacao()
+    {
+        Controlador.ConfiguracaoControlador.ColecaoParametros = new ColecaoParametroTipoAplicacao(Parametros.ListarParametros());
+        return AlterarParametros();
     }
 
     protected override void ControladorInicializado()

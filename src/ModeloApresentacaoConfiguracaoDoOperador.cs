@@ -6,7 +6,6 @@ using System.Windows.Input;
 
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.DispositivosControlando;
-using Solribex.Maquina.Controladores.Mensagens.Pulverizacao.Configuracoes;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.Utils;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;

@@ -5,7 +5,6 @@ using Solribex.Presentation.View;
 using System.Threading;
 using Solribex.Framework.Aplicacao;
 using Solribex.Infraestrutura.Dependency;
-using Solribex.Framework.Infraestrutura;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens;
 using Solribex.Maquina.Cadastro.DominioControlador;
 using Solribex.Maquina.Controladores.Mensagens;

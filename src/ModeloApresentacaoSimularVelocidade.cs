@@ -10,10 +10,7 @@ using System.Windows.Input;
 using Solribex;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando.Bussiness;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
-using Solribex.Maquina.Controladores.ModeloAplicacao.Controladores.ControladoresFluxoIncremental;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor;
@@ -31,8 +28,6 @@ using Solribex.Presentation.View;
 using Solribex.Presentation.View.UseCase;
 using Solribex.Threading;
 using Solribex.Mathematics.Model.Dimensions.Length;
-using Solribex.Framework.Aplicacao.Messaging.DomainEvents;
-using Solribex.Framework.Aplicacao.Messaging.DomainEvents.Quering;
 
 namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
 {

@@ -13,40 +13,26 @@ using System.Windows.Input;
 using Solribex;
 using Solribex.Threading;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Infraestrutura.ReflectionExtension;
-using Solribex.Framework.Modelo;
 using Solribex.Mathematics.Model;
-using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Controladores.ModeloAplicacao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
-using Solribex.Maquina.Mensagens.ModuloControlador.Componentes.Estados.Dados;
-using Solribex.Maquina.Mensagens.ModuloControlador.Componentes.Estados;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloSecaoControle.Dados;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloSecaoControle;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloCapacidade;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloAmbiente;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes;
 using Solribex.Maquina.Mensagens;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
-using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.ModuloSeguranca;
 using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens;
-using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.ModuloUsuario;
-using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.ModuloConfiguracaoPadraoUsuario;
-using Solribex.Maquina.Apresentacao.ModeloApresentacao.Escala;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
 using Solribex.Presentation.View;
 
@@ -574,7 +560,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         {
             // Saving closes the test the same way stopping does: it resets the averaging
             // accumulators and records the last flow as LitrosAnterior.
-            EnumEstadoCalibracao = (byte)EstadoCalibracao.CalibracaoConcluida;
+            EnumEstadoCalibracao = (byte)EstadoCalibracao.Finalizado;
             contador = 0;
             somaAcumulada = 0;
             LitrosAnterior = LitrosAtuais ?? 0;

@@ -17,6 +17,7 @@ public class ModuloTests
             typeof(ModeloApresentacaoSimularVelocidade),
             typeof(ModeloApresentacaoConfiguracaoDoOperador),
             typeof(ModeloApresentacaoConfiguracaoDoOperadorAvancado),
+            typeof(ModeloApresentacaoConfiguracoesDoFluxometro),
             typeof(ModeloApresentacaoTesteDeCalibracao),
             typeof(ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoPonteH>),
             typeof(ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoTransistor>),
@@ -35,6 +36,7 @@ public class ModuloTests
             typeof(ModeloAplicacaoControladorPulverizacaoNenhum),
             typeof(ModeloAplicacaoControladorPulverizacaoPonteH),
             typeof(ModeloAplicacaoControladorPulverizacaoTransistor),
+            typeof(ModeloAplicacaoControladorPulverizacaoTransistorManual),
         })
         {
             Assert.Contains(servicos.GetRequiredService(controlador), controladores);

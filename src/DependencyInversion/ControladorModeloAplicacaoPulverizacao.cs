@@ -6,7 +6,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.Dependency
 
 /// <summary>
 /// Registra controladores e serviços relacionados a aplicação de pulverização no container de injeção.
-/// Responsável por registrar implementações de ModeloAplicacaoControladorPulverizacao (Nenhum, PonteH, Transistor)
+/// Responsável por registrar implementações de ModeloAplicacaoControladorPulverizacao (Nenhum, PonteH, Transistor, TransistorManual)
 /// e os modelos de apresentação para configuração de parâmetros de pulverização.
 /// </summary>
 public sealed class ControladorModeloAplicacaoPulverizacao : ImmutableContainerBuilder
@@ -29,11 +29,13 @@ public sealed class ControladorModeloAplicacaoPulverizacao : ImmutableContainerB
         yield return CreateSingleton<ModeloAplicacaoControladorPulverizacaoNenhum>().WithAbstractions();
         yield return CreateSingleton<ModeloAplicacaoControladorPulverizacaoPonteH>().WithAbstractions();
         yield return CreateSingleton<ModeloAplicacaoControladorPulverizacaoTransistor>().WithAbstractions();
+        yield return CreateSingleton<ModeloAplicacaoControladorPulverizacaoTransistorManual>().WithAbstractions();
         // Screens registered without abstractions can be resolved only by their concrete type.
         yield return CreateSingleton<ModeloApresentacaoConfiguracaoControladorFluxoIncremental>();
         yield return CreateSingleton<ModeloApresentacaoSimularVelocidade>();
         yield return CreateSingleton<ModeloApresentacaoConfiguracaoDoOperador>();
         yield return CreateSingleton<ModeloApresentacaoConfiguracaoDoOperadorAvancado>();
+        yield return CreateSingleton<ModeloApresentacaoConfiguracoesDoFluxometro>();
         yield return CreateSingleton<ModeloApresentacaoTesteDeCalibracao>().WithAbstractions();
         // The configuration screen is closed over the PonteH and Transistor controllers only, so
         // the Nenhum variant gets no configuration screen.

@@ -1,8 +1,13 @@
 using Solribex.Hospedeiro;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.DependencyInversion;
+using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosAplicando.Dados;
+using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
 using Solribex.Maquina.Simulada;
+using Solribex.Mathematics.Model.Dimensions.Length;
 
 namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.Tests;
 
@@ -23,6 +28,23 @@ public sealed class Ambiente : IDisposable
     public static IdentidadeTipoControlador Tipo(byte valor) => new(FabricaIdentidadeTipoAplicacao.Pulverizacao, valor);
 
     public T Obter<T>() => Host.Obter<T>();
+
+    /// <summary>
+    /// Lays out in the machine's registry the applying device and a controlling device of the
+    /// controller type with sections of 3 m, as the device setup creates them.
+    /// </summary>
+    public DispositivoControlando<ParametroTipoAplicacaoPulverizacao> Cadastrar(byte tipo, int secoes = 4)
+    {
+        var aplicando = new IdentidadeDispositivoAplicando(Maquina.Dispositivo, FabricaIdentidadeTipoAplicacao.Pulverizacao);
+        Maquina.DispositivosAplicando[aplicando] = new() { Identidade = aplicando, Parametros = new() };
+        var controlando = new DispositivoControlando<ParametroTipoAplicacaoPulverizacao>
+        {
+            Identidade = new IdentidadeDispositivoControlando(Maquina.Dispositivo, Tipo(tipo)),
+            Secoes = [.. Enumerable.Range(0, secoes).Select(_ => new SecaoDispositivoControlando { Largura = new Metre(3) })],
+            Parametros = new()
+        };
+        return Maquina.DispositivosControlando[controlando.Identidade] = controlando;
+    }
 
     /// <summary>
     /// Waits for asynchronous work to reach the expected state, failing after the deadline.

@@ -372,6 +372,7 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
         // because they change while working.
         Sensores.SubstituirValores(Controlador.StatusControlador.Sensores, notify: true);
         Indicadores.SubstituirValores(Controlador.ConfiguracaoControlador.SessaoDeTrabalho.ColecaoValorIndicador.ListaIndicadores, notify: true);
+        CalcularIndicadoresTela();
         // Floor lines update only at or above VelocidadeMinima. For example, 1.4 gives false and
         // 1.5 gives true. The test is written as a negated less-than, so a NaN speed also gives
         // true.
@@ -382,6 +383,7 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
     {
         // The session indicators are replaced with notification so the screen refreshes.
         Indicadores.SubstituirValores(Controlador.ConfiguracaoControlador.SessaoDeTrabalho.ColecaoValorIndicador.ListaIndicadores, true);
+        CalcularIndicadoresTela();
     }
 
     protected override void DispositivoAplicandoAlterado(DispositivoAplicando dispositivoAplicando)
@@ -505,6 +507,7 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
         }
 
         IndicadoresParaTela = new IndicadoresPulverizacao();
+        CalcularIndicadoresTela();
     }
 
     private void CalcularIndicadoresTela()
@@ -590,6 +593,9 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
         if (resultadoObterDispositivoAplicando.TryGetValue(out var dispositivoAplicando, out var aviso))
         {
             dispositivoAplicando.Parametros = ParametrosEditavel;
+            dispositivoAplicando.ColecaoMetaIndicador = new(MetasIndicadorEditavel.ListarMetas());
+            dispositivoAplicando.ColecaoMetaSensor = new(MetasSensorEditavel.ListarMetas());
+            dispositivoAplicando.ColecaoMetaAlarme = new(MetasAlarmeEditavel.ListarMetas());
 
             var alterarDispositivoAplicando =
                 await RepositorioDispositivoAplicandoPulverizacao.Alterar(

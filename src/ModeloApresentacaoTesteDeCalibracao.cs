@@ -105,6 +105,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         // it only fires after 5 s of continuous stable flow. Each new reading re-arms it rather
         // than the timer repeating on its own.
         timerTesteIniciar = new System.Timers.Timer(5000) { AutoReset = false };
+        timerTesteIniciar.Elapsed += OnTimedEvent;
     }
 
     public ICommand? ShowPopupIniciarColeta 
@@ -503,11 +504,14 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
     protected async override Task OnRunStarting(IdentidadeTipoControlador input)
     {    
         await base.OnRunStarting(input);
+        identidadeTipoControlador = input;
         if (DispositivoControlando == null) 
         {
             return;
         }
         
+        disposable = new DisposableContainer { Bus.RegisterEventHandler<StatusControladorFluxoIncrementalAlterado>(FuncaoEventoStatusControladorFluxoAlterado) };
+        LarguraAplicacao = (float)DispositivoControlando.Secoes.Sum(x => x.Largura.Value);
         var consultaControladoresFluxo = await Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo,null),CancellationToken.None);
         // The principal controller and its current K factor are set only when the query succeeds
         // with no warnings. Otherwise PulsosAtuais keeps its previous value.
@@ -634,7 +638,18 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
 
     private void FuncaoComandoAddColeta() => synchronizationContext.Post(FuncaoComandoAddColeta_Callback , null);
 
-    private void FuncaoComandoAddColeta_Callback(object? x) => EnumEstadoCalibracao = (byte)EstadoCalibracao.Coletando;
+    private void FuncaoComandoAddColeta_Callback(object? x)
+    {
+        EnumEstadoCalibracao = (byte)EstadoCalibracao.Coletando;
+        ColetasLitros.Add(LitrosColetados);
+        MediaLitrosColetados = ColetasLitros.Average();
+        QtLitrosTeorica = LitrosMedio * TempoTeste / QuantidadeDeBicos;
+        NewPulsos = PulsosAtuais * QtLitrosTeorica / MediaLitrosColetados;
+        if (NewPulsos <= 0)
+        {
+            ShowPopupZeroNegativo?.Execute(null);
+        }
+    }
 
 
     private async Task TaskVoltar()
@@ -837,6 +852,12 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                             new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados.ComandoSaidaTransistor(0))).WithSync();
                 }
             }
+
+            // The flow is dose (L/ha) × speed (m/s) × 60 / 10000 × width (m), rounded to two
+            // decimals as the work simulation does.
+            velocidadeMs = (VelocidadeSimulada * 1000) / 3600;
+            LitrosTeorico = (float)Math.Round(DoseTeorica * velocidadeMs * 60 / 10000 * LarguraAplicacao, 2);
+            await Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, controladorFluxoPrincipal, new ComandoControladorFluxoIncremental(LitrosTeorico)), CancellationToken.None).WithSync();
         }
     }
 

@@ -22,6 +22,8 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
     private readonly Factory<PresenterBase<ModeloApresentacaoConfiguracaoDoOperador, IdentidadeTipoControlador, Void>> factoryApresentacaoConfiguracaoDoOperador;
     private readonly Factory<PresenterBase<ModeloApresentacaoSimularVelocidade, IdentidadeTipoControlador, Void>> factoryApresentacaoSimularVelocidade;
     private readonly Factory<PresenterBase<ModeloApresentacaoConfiguracaoSecao, IdentidadeTipoControlador[], Void>> fabricaApresentacaoConfiguracaoSecao;
+    private readonly Factory<PresenterBase<ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoPonteH>, Void, Void>> factoryApresentacaoConfiguracaoPulverizacaoPonteH;
+    private readonly Factory<PresenterBase<ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoTransistor>, Void, Void>> factoryApresentacaoConfiguracaoPulverizacaoTransistor;
 
     //Commandos
     private ICommand comandoVoltar;
@@ -45,7 +47,9 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
                             Factory<PresenterBase<ModeloApresentacaoConfiguracaoControladorFluxoIncremental, IdentidadeTipoControlador, Void>> factoryApresentacaoConfiguracaoControladorFluxoIncremental,
                             Factory<PresenterBase<ModeloApresentacaoConfiguracaoDoOperador, IdentidadeTipoControlador, Void>> factoryApresentacaoConfiguracaoDoOperador,
                             Factory<PresenterBase<ModeloApresentacaoSimularVelocidade, IdentidadeTipoControlador, Void>> factoryApresentacaoSimularVelocidade,
-                            Factory<PresenterBase<ModeloApresentacaoTesteDeCalibracao, IdentidadeTipoControlador, Void>> factoryApresentacaoTesteDeCalibracao)
+                            Factory<PresenterBase<ModeloApresentacaoTesteDeCalibracao, IdentidadeTipoControlador, Void>> factoryApresentacaoTesteDeCalibracao,
+                            Factory<PresenterBase<ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoPonteH>, Void, Void>> factoryApresentacaoConfiguracaoPulverizacaoPonteH,
+                            Factory<PresenterBase<ModeloApresentacaoConfiguracaoPulverizacao<ModeloAplicacaoControladorPulverizacaoTransistor>, Void, Void>> factoryApresentacaoConfiguracaoPulverizacaoTransistor)
     {
         this.navigationController = navigationController;
         this.factoryApresentacaoConfiguracaoControladorFluxoIncremental = factoryApresentacaoConfiguracaoControladorFluxoIncremental;
@@ -53,6 +57,8 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
         this.factoryApresentacaoSimularVelocidade = factoryApresentacaoSimularVelocidade;
         this.factoryApresentacaoTesteDeCalibracao = factoryApresentacaoTesteDeCalibracao;
         this.fabricaApresentacaoConfiguracaoSecao = fabricaApresentacaoConfiguracaoSecao;
+        this.factoryApresentacaoConfiguracaoPulverizacaoPonteH = factoryApresentacaoConfiguracaoPulverizacaoPonteH;
+        this.factoryApresentacaoConfiguracaoPulverizacaoTransistor = factoryApresentacaoConfiguracaoPulverizacaoTransistor;
         
         // The navigation commands are built from Func<Task>, so SynchronizedCommand receives the
         // push task. Back and the spraying setup button are built from plain Actions, so it
@@ -166,9 +172,19 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
         _ = await this.navigationController.PopAsync(this).WithSync();
     }
 
-    private  void FuncaoBtnConfigPulverizacao()
+    private async void FuncaoBtnConfigPulverizacao()
     {
-        
+        // async void like Voltar, since this button is also built from a plain Action. Only the
+        // H-bridge (1) and transistor (2) types have a configuration screen; others do nothing.
+        switch (this.identidadesTiposControlador.Valor)
+        {
+            case 1:
+                _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoPulverizacaoPonteH.Create(), Void.Value).WithSync();
+                break;
+            case 2:
+                _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoPulverizacaoTransistor.Create(), Void.Value).WithSync();
+                break;
+        }
     }
         
     private async Task FuncaoBtnConfigControladorFLuxoIncremental()

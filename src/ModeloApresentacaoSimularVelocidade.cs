@@ -418,7 +418,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                     {
                         saidas = [.. saidas.OrderBy(x => x.Identidade.Valor)];
                         idValculaGeral = saidas[3].Identidade;
-                        int max = DispositivoControlando.Secoes.Count + 3;
+                        int max = DispositivoControlando.Secoes.Count + 4;
                         if (max > saidas.Length)
                         {
                             max = saidas.Length;

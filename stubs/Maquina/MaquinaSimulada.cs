@@ -111,8 +111,6 @@ public sealed class MaquinaSimulada : IDisposable
     /// </summary>
     public ConcurrentDictionary<IdentidadeTipoControlador, StatusControlador> Controladores { get; } = [];
 
-    public ConcurrentDictionary<IdentidadeTipoControlador, object> Comandos { get; } = [];
-
     /// <summary>
     /// Reports the controller's current state, as the machine does when its speed, sensors or
     /// sections change.
@@ -356,7 +354,6 @@ public sealed class MaquinaSimulada : IDisposable
                 return AvisosControlador.ControladorNaoInicializado;
             }
 
-            Comandos[tipo] = r.Comando;
             Escrever($"controlador do tipo {tipo.Valor}: comando {typeof(TComando).Name}");
             await bus.Publish(new ComandoControladorAtualizado<TComando>(new IdentidadeControlador(Dispositivo, tipo), r.Comando));
             return AvisosControlador.Ok;

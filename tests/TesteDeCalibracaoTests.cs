@@ -72,15 +72,16 @@ public class TesteDeCalibracaoTests
         await Ambiente.Esperar(() => !coleta.IsRunning && tela.LitrosMedio == 20);
         Assert.True(coleta.Elapsed >= TimeSpan.FromSeconds(4.9));
 
-        foreach (var (ml, coletas) in new[] { (1500, 1), (2500, 2) })
-        {
-            tela.MlColetado = ml;
-            tela.ComandoAddColeta.Execute(null);
-            await Ambiente.Esperar(() => tela.ColetasLitros.Count == coletas);
-        }
+        // The host's context posts to the thread pool, so the second collection waits until the
+        // first one has worked out its K.
+        tela.MlColetado = 1500;
+        tela.ComandoAddColeta.Execute(null);
+        await Ambiente.Esperar(() => tela.NewPulsos > 0);
+        tela.MlColetado = 2500;
+        tela.ComandoAddColeta.Execute(null);
+        await Ambiente.Esperar(() => tela.NewPulsos == 812.5f);
 
         Assert.Equal(2f, tela.MediaLitrosColetados);
-        Assert.Equal(812.5f, tela.NewPulsos);
 
         tela.ComandoSalvarNewPulsos.Execute(null);
         await Ambiente.Esperar(() => tela.PulsosAtuais == 812.5f);

@@ -109,7 +109,7 @@ object Ligar(object modelo)
 }
 
 object Argumento(string texto)
-    => float.TryParse(texto, NumberStyles.Float, cultura, out var numero) ? numero : Ler(Topo(), texto);
+    => bool.TryParse(texto, out var logico) ? logico : float.TryParse(texto, NumberStyles.Float, cultura, out var numero) ? numero : Ler(Topo(), texto);
 
 (object Alvo, string Nome) Pai(string caminho)
 {
@@ -166,6 +166,10 @@ async Task Mostrar()
         {
             Console.WriteLine($"  {propriedade.Name} = [{string.Join("; ", lista.Cast<object>().Select(Item))}]");
         }
+        else
+        {
+            Console.WriteLine($"  {propriedade.Name} = {{{Item(valor)}}}");
+        }
     }
 
     Console.WriteLine("  comandos: " + string.Join(", ", modelo.GetType().GetProperties().Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => p.Name)));
@@ -177,4 +181,4 @@ string Item(object item) => Simples(item)
 
 bool Simples(object valor) => valor is null or string or bool or Enum || valor.GetType().IsPrimitive;
 
-string Texto(object valor) => Convert.ToString(valor, cultura) ?? "null";
+string Texto(object valor) => valor is null ? "null" : Convert.ToString(valor, cultura);

@@ -663,6 +663,13 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
     private Task EventoSessaoDeTrabalhoAlterada(SessaoDeTrabalhoAlterada notification,
         CancellationToken cancellationtoken)
     {
+        // Only the controller's own work session is taken; any other session is ignored.
+        if (Controlador is null
+            || notification.Sessao.Identidade != Controlador.ConfiguracaoControlador.SessaoDeTrabalho.Identidade)
+        {
+            return Task.CompletedTask;
+        }
+
         // Indicators are replaced without notification, so the screen sees these values only on
         // the next notifying update.
         Indicadores.SubstituirValores(notification.Sessao.ColecaoValorIndicador.ListaIndicadores, false);

@@ -268,9 +268,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao {
 
 		private Task FuncaoRestaurarParametros()
 		{
-			// The settings are compared with != on the object, so a restore always runs unless
-			// both fields hold the same instance.
-			if(configuracaoControladorFluxoIncrementalOriginal != ConfiguracaoControladorFluxoIncremental)
+			// The settings are compared with != on the object, so a restore runs unless nothing was
+			// ever read or both fields hold the same instance.
+			if(configuracaoControladorFluxoIncrementalOriginal != null && configuracaoControladorFluxoIncrementalOriginal != ConfiguracaoControladorFluxoIncremental)
 			{
 				// A clone is assigned so that later edits do not change the baseline, which would
 				// stop the next restore from working.

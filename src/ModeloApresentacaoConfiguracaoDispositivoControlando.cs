@@ -225,11 +225,16 @@ public abstract class ModeloApresentacaoConfiguracaoDispositivoControlando
     }
 
     /// <summary>
-    /// Saves the loaded setup under its own device identity. This expects OnRunStarting to have set
-    /// DispositivoControlando first.
+    /// Saves the loaded setup under its own device identity. Nothing is saved when OnRunStarting
+    /// loaded no setup.
     /// </summary>
     protected virtual async Task FuncaoSalvar()
     {
+        if (DispositivoControlando == null)
+        {
+            return;
+        }
+
         var resposta = await RepositorioDispositivoControlandoPulverizacao
             .Alterar(Bus, DispositivoControlando!.Identidade.IdentidadeDispositivo, DispositivoControlando)
             .WithSync();

@@ -184,14 +184,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 {
                     case 1:
                     case 2:
-                        if (DispositivoControlando.Parametros.NomeDoProduto is not null)
+                        if (DispositivoControlando?.Parametros.NomeDoProduto is not null)
                         {
                             // The original is kept with the shown value so that Restore can bring
                             // it back; it is only set when the stored name is not null.
                             this.nomeDoProdutoOriginal = NomeDoProduto = DispositivoControlando.Parametros.NomeDoProduto;
                         }
 
-                        if (DispositivoControlando.Parametros.PorcentagemErroDesligamentoValvula is not null)
+                        if (DispositivoControlando?.Parametros.PorcentagemErroDesligamentoValvula is not null)
                         {
                             // The alarm percentage is stored in the device's
                             // PorcentagemErroDesligamentoValvula parameter, and save writes it
@@ -246,6 +246,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                         await Task.Delay(1000).NoSync();
                         if (countTemp++ > 3)
                         {
+                            await ContextSwitcher.SwitchTo(this.synchronizationContext);
                             ShowPopupSemComunicacao?.Execute(null);
                             return;
                         }
@@ -289,6 +290,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             else
             {
                 // No retry on this path: one failed reply shows the no-communication popup.
+                await ContextSwitcher.SwitchTo(this.synchronizationContext);
                 ShowPopupSemComunicacao?.Execute(null);
             }
         }
@@ -360,6 +362,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         /// </summary>
         private async Task AbrirTelaAvancado()
         {
+            if (DispositivoControlando is null)
+            {
+                return;
+            }
+
             var resultadoConfiguracaoAvancada = await NavigationController.PushAsync(configuracaoOperadorAvancado.Create(),
                 new OperadorAvancado
                 {
@@ -367,8 +374,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                     RetornoCalibrado = this.DispositivoControlando.Parametros.RetornoCalibrado ?? false
                 });
 
-            DispositivoControlando.Parametros.InverterValvula = resultadoConfiguracaoAvancada.InverterValvula;
-            DispositivoControlando.Parametros.RetornoCalibrado = resultadoConfiguracaoAvancada?.RetornoCalibrado;
+            DispositivoControlando.Parametros.InverterValvula = resultadoConfiguracaoAvancada?.InverterValvula ?? DispositivoControlando.Parametros.InverterValvula;
+            DispositivoControlando.Parametros.RetornoCalibrado = resultadoConfiguracaoAvancada?.RetornoCalibrado ?? DispositivoControlando.Parametros.RetornoCalibrado;
         }
 
         private readonly SynchronizationContext synchronizationContext;

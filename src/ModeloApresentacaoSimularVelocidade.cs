@@ -345,7 +345,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         protected override async Task OnRunStarting(IdentidadeTipoControlador input)
         {
             await TaskExtensions.WithSync(base.OnRunStarting(input));
-            if (this.IdControladorPulv != null)
+            if (this.IdControladorPulv != null && DispositivoControlando != null)
             {
                 var disposable = new DisposableContainer();
                 VelocidadeBaixa = true;
@@ -472,7 +472,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         {
             Status = false;
             // The parameterless command stops the flow controller before the screen closes.
-            await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())));
+            if (DispositivoControlando != null)
+            {
+                await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())));
+            }
             await TaskExtensions.WithSync(NavigationController.PopAsync(this));
         }
 
@@ -730,6 +733,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         private async Task<AvisosControladorFluxoIncremental> FuncaoAlterarPotenciaManual(object porcentagem)
         {
             AvisosControladorFluxoIncremental avisos;
+            if (DispositivoControlando == null)
+            {
+                return AvisosControladorFluxoIncremental.Erro_ControlNaoInstanciado;
+            }
 
             // Only a boxed float is used as the manual flow; any other argument means 0, which
             // sends the stop command.

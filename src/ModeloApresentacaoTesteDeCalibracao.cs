@@ -105,7 +105,6 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         // it only fires after 5 s of continuous stable flow. Each new reading re-arms it rather
         // than the timer repeating on its own.
         timerTesteIniciar = new System.Timers.Timer(5000) { AutoReset = false };
-        timerTesteIniciar.Elapsed += OnTimedEvent;
     }
 
     public ICommand? ShowPopupIniciarColeta 
@@ -505,6 +504,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
     {    
         await base.OnRunStarting(input);
         identidadeTipoControlador = input;
+        timerTesteIniciar.Elapsed += OnTimedEvent;
         if (DispositivoControlando == null) 
         {
             return;
@@ -512,6 +512,10 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         
         disposable = new DisposableContainer { Bus.RegisterEventHandler<StatusControladorFluxoIncrementalAlterado>(FuncaoEventoStatusControladorFluxoAlterado) };
         LarguraAplicacao = (float)DispositivoControlando.Secoes.Sum(x => x.Largura.Value);
+        // The valves are the ones the setup registers, the general one and one per section; one
+        // that is not registered stays null and is skipped.
+        idValculaGeral = DispositivoControlando.ComponenteTeorico2.IdentidadeComponente;
+        idValculas = DispositivoControlando.Secoes.Select(x => x.ComponenteTeorico0.IdentidadeComponente).ToList();
         var consultaControladoresFluxo = await Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo,null),CancellationToken.None);
         // The principal controller and its current K factor are set only when the query succeeds
         // with no warnings. Otherwise PulsosAtuais keeps its previous value.
@@ -542,9 +546,9 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
     protected override Task OnRunFinishing()
     {     
         base.OnRunFinishing();
-        // The timer is disposed when the run finishes. Dispose disposes it again, which the Timer
-        // tolerates.
-        timerTesteIniciar.Dispose();
+        // The timer is stopped and unhooked when the run finishes, and hooked again when the
+        // screen runs again; Dispose disposes it.
+        timerTesteIniciar.Stop();
         timerTesteIniciar.Elapsed -= OnTimedEvent; 
         return Task.CompletedTask;
     }
@@ -556,8 +560,10 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         timerTesteIniciar.Dispose();
     }
 
-    protected override Task FuncaoSalvar()
+    protected override async Task FuncaoSalvar()
     {
+        // A running test is stopped first, which also shuts the flow and the valves.
+        await FuncaoComandoPararTest().WithSync();
         // Send blocks until the UI context has run the delegate. Because the lambda is async, only
         // its synchronous part is awaited, and that part is all of it here.
         synchronizationContext.Send(async _ =>
@@ -571,8 +577,6 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
             TesteInicializado = false;
             TestCompleted = true;  
         }, null); 
-
-        return Task.CompletedTask;
     }
 
     private async Task FuncaoShowPopupZeroNegativo()
@@ -725,27 +729,26 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                 }
             }
 
-            // Samples accumulate on the notification's thread, not through the synchronization
-            // context. contador and somaAcumulada are also reset on the UI thread when the test
-            // stops or is saved.
-            if (iniciarColeta)
-            {
-                // The raw value 2 is written here, while the other states use the EstadoCalibracao
-                // enum.
-                EnumEstadoCalibracao = 2;
-                somaAcumulada += notification.StatusControladorFluxoIncremental.LitrosPorMinutoFiltrado;
-                contador++;
-            }
             // Bound properties are updated on the UI context because status notifications arrive
-            // off the UI thread.
+            // off the UI thread. Samples accumulate there too, where contador and somaAcumulada
+            // are reset when the test stops or is saved.
             synchronizationContext.Post(_ =>
             {
+                if (iniciarColeta)
+                {
+                    // The raw value 2 is written here, while the other states use the
+                    // EstadoCalibracao enum.
+                    EnumEstadoCalibracao = 2;
+                    somaAcumulada += notification.StatusControladorFluxoIncremental.LitrosPorMinutoFiltrado;
+                    contador++;
+                }
+
                 if(TesteInicializado) 
                 {
                     // This is the mean filtered flow over every sample taken since collection
-                    // began. For example, samples of 19.8, 20.1 and 20.4 give 60.3 / 3 = 20.1
-                    // L/min.
-                    LitrosMedio = somaAcumulada / contador; 
+                    // began, and 0 before the first one. For example, samples of 19.8, 20.1 and
+                    // 20.4 give 60.3 / 3 = 20.1 L/min.
+                    LitrosMedio = contador > 0 ? somaAcumulada / contador : 0; 
                 }
 
                 // The displayed current flow uses the filtered reading. The dose below uses the

@@ -17,6 +17,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.Tests;
 /// </summary>
 public sealed class Ambiente : IDisposable
 {
+    private static readonly StringWriter Erros = new();
+    private static readonly TextWriter ErrosSincronizados = TextWriter.Synchronized(Erros);
+
+    /// <summary>
+    /// The framework writes a command's failure to the standard error, which the tests keep.
+    /// </summary>
+    static Ambiente() => Console.SetError(ErrosSincronizados);
+
     public Ambiente() => Host = new HospedeiroSimulado(new ControladorModeloAplicacaoPulverizacao(), Saida);
 
     public HospedeiroSimulado Host { get; }
@@ -67,6 +75,14 @@ public sealed class Ambiente : IDisposable
     /// Waits until the dialogs or the machine wrote a line containing <paramref name="texto"/>.
     /// </summary>
     public Task EsperarLinha(string texto, double segundos = 10) => Esperar(() => Saida.ToString().Contains(texto), segundos);
+
+    /// <summary>
+    /// Whether a failure was written from inside <paramref name="metodo"/> (Class.Method).
+    /// </summary>
+    public static bool Falhou(string metodo)
+    {
+        lock (ErrosSincronizados) return Erros.ToString().Contains(metodo + "(");
+    }
 
     public void Dispose() => Host.Dispose();
 }

@@ -14,6 +14,7 @@ using Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho.Dados;
+using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho.Eventos;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Manual = Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.ModeloAplicacaoControladorPulverizacaoTransistorManual;
 using Nenhum = Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao.ModeloAplicacaoControladorPulverizacaoNenhum;
@@ -135,6 +136,10 @@ public class ControladorTests
         Assert.Equal([new MetaIndicador("Dose", 150)], modelo.MetasIndicador.Valores);
         Assert.Empty(modelo.MetasIndicadorEditavel.Valores);
         Assert.Equal(["Fungicida", "Fungicida"], new[] { modelo.Parametros.NomeDoProduto, modelo.ParametrosEditavel.NomeDoProduto });
+
+        // Another device's session leaves this device's indicators as they are.
+        await bus.Publish(new SessaoDeTrabalhoAlterada(Sessao(1, 1, 99) with { Identidade = new(new IdentidadeDispositivo(2), 1) }));
+        Assert.Equal(7, modelo.Indicadores.TempoTrabalhado);
     }
 
     [Fact]

@@ -92,6 +92,10 @@ public class TelasConfiguracaoTests
         Assert.Equal("Glifosato", ambiente.Maquina.DispositivosControlando[tela.DispositivoControlando.Identidade].Parametros.NomeDoProduto);
     }
 
+    /// <summary>
+    /// A closed session shows its warning and loads nothing; without a setup, saving, the work
+    /// simulation, the operator's advanced button and leaving do nothing and do not fail.
+    /// </summary>
     [Fact]
     public async Task SessaoDoDispositivoFechadaAvisaENadaCarrega()
     {
@@ -103,6 +107,21 @@ public class TelasConfiguracaoTests
 
         await ambiente.EsperarLinha("Warning: SessaoFechada: Sessao do Dispositivo fechada");
         Assert.Null(tela.DispositivoControlando);
+        tela.ComandoSalvar.Execute(null);
+        Assert.False(Ambiente.Falhou("ModeloApresentacaoConfiguracaoDispositivoControlando.FuncaoSalvar"));
+
+        var operador = Abrir<ModeloApresentacaoConfiguracaoDoOperador>(ambiente, 1);
+        await ambiente.EsperarLinha("Info: : Dispositivo de control no encontrado");
+        operador.ComandoAvancado.Execute(null);
+        Assert.False(Ambiente.Falhou("ModeloApresentacaoConfiguracaoDoOperador.AbrirTelaAvancado"));
+
+        var aberta = ambiente.Host.Abrir<ModeloApresentacaoSimularVelocidade, IdentidadeTipoControlador, Void>(Ambiente.Tipo(1));
+        var simulacao = ambiente.Obter<ModeloApresentacaoSimularVelocidade>();
+        simulacao.ComandoAlterarPonteciaManual.Execute(5f);
+        Assert.False(Ambiente.Falhou("ModeloApresentacaoSimularVelocidade.FuncaoAlterarPotenciaManual"));
+        simulacao.ComandoVoltar.Execute(null);
+        await Ambiente.Esperar(() => aberta.IsCompleted);
+        Assert.True(aberta.IsCompletedSuccessfully);
     }
 
     [Theory]
@@ -153,6 +172,10 @@ public class TelasConfiguracaoTests
 
         await Ambiente.Esperar(() => avisos.Count == 2);
         Assert.All(avisos, segundos => Assert.InRange(segundos, 4.5, 10));
+
+        // With nothing read there is nothing to restore.
+        fluxo.ComandoRestaurar.Execute(null);
+        Assert.False(Ambiente.Falhou("ModeloApresentacaoConfiguracaoControladorFluxoIncremental.FuncaoRestaurarParametros"));
     }
 
     [Fact]
@@ -211,5 +234,26 @@ public class TelasConfiguracaoTests
         var parametros = operador.DispositivoControlando.Parametros;
         await Ambiente.Esperar(() => parametros.RetornoCalibrado != null);
         Assert.Equal((esperado, esperado), (parametros.InverterValvula.Value, parametros.RetornoCalibrado.Value));
+    }
+
+    /// <summary>
+    /// The host can take the advanced screen away with no result: the flags stay as they were.
+    /// </summary>
+    [Fact]
+    public async Task AvancadoDeixadoSemResultadoMantemOsParametros()
+    {
+        using var ambiente = new Ambiente();
+        ambiente.Cadastrar(1).Parametros.InverterValvula = true;
+        var operador = Abrir<ModeloApresentacaoConfiguracaoDoOperador>(ambiente, 1);
+        await Ambiente.Esperar(() => operador.ConectadoEletronica);
+        var avancado = ambiente.Obter<ModeloApresentacaoConfiguracaoDoOperadorAvancado>();
+
+        operador.ComandoAvancado.Execute(null);
+        avancado.OperadorAvancado.InverterValvula = false;
+        await ambiente.Host.Navegacao.PopAsync(avancado);
+        await Task.Delay(200);
+
+        Assert.False(Ambiente.Falhou("ModeloApresentacaoConfiguracaoDoOperador.AbrirTelaAvancado"));
+        Assert.Equal<(bool?, bool?)>((true, null), (operador.DispositivoControlando.Parametros.InverterValvula, operador.DispositivoControlando.Parametros.RetornoCalibrado));
     }
 }

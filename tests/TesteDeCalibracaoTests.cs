@@ -26,16 +26,18 @@ public class TesteDeCalibracaoTests
 
     /// <summary>
     /// Type 2 uses the lowest flow controller and type 1 the highest: its K is loaded, its flow
-    /// gives the dose and error, and starting closes the magneto valve and commands the flow of
-    /// 100 L/ha at 10 km/h over 4 × 3 m to it.
+    /// gives the dose and error, and starting closes the magneto and general valves and commands
+    /// the flow of 100 L/ha at 10 km/h over 4 × 3 m to it; no sample is averaged yet.
     /// </summary>
     [Theory]
-    [InlineData(1, 2, 650, 11, "ponte H 11: potência 100%, horário False, anti-horário True")]
-    [InlineData(2, 1, 600, 21, "transistor 21: potência 0%")]
+    [InlineData(1, 2, 650, 11, "ponte H {0}: potência 100%, horário False, anti-horário True")]
+    [InlineData(2, 1, 600, 21, "transistor {0}: potência 0%")]
     public async Task CarregaOKDoControladorPrincipalCalculaADoseEComandaOFluxo(byte tipo, int principal, float k, int magneto, string fechada)
     {
         using var ambiente = new Ambiente();
-        ambiente.Cadastrar(tipo).ComponenteMagneto1.IdentidadeComponente = Componente(magneto);
+        var dispositivo = ambiente.Cadastrar(tipo);
+        dispositivo.ComponenteMagneto1.IdentidadeComponente = Componente(magneto);
+        dispositivo.ComponenteTeorico2.IdentidadeComponente = Componente(magneto + 2);
         ambiente.Maquina.ControladoresFluxo[Componente(principal)].SetPoint = 19;
         ambiente.Maquina.ControladoresFluxo[Componente(3 - principal)].SetPoint = 5;
         var tela = Abrir(ambiente, tipo, out _);
@@ -46,21 +48,24 @@ public class TesteDeCalibracaoTests
         tela.ComandoIniciarTest.Execute(null);
 
         await ambiente.EsperarLinha($"maquina: controlador de fluxo {principal}: 20 L/min");
-        Assert.Contains("maquina: " + fechada, ambiente.Saida.ToString());
+        Assert.Contains("maquina: " + string.Format(fechada, magneto), ambiente.Saida.ToString());
+        Assert.Contains("maquina: " + string.Format(fechada, magneto + 2), ambiente.Saida.ToString());
         Assert.Equal(20, tela.LitrosTeorico);
+        await Ambiente.Esperar(() => tela.LitrosAtuais == 20);
+        Assert.Equal(0, tela.LitrosMedio);
     }
 
     /// <summary>
     /// After 5 s of stable flow the collection starts and averages the samples; two collections
     /// give the new K = 650 × (20 L/min × 1 min / 8 nozzles) / mean(1.5, 2.5) = 812.5, which
-    /// saving writes to the flow controller. Stopping sends the empty flow command; back then
-    /// warns once and leaves on the second press.
+    /// saving writes to the flow controller. Stopping sends the empty flow command and closes the
+    /// section valves; back then warns once and leaves on the second press.
     /// </summary>
     [Fact]
     public async Task CalibracaoColetaSalvaONovoKParaEAvisaAoVoltar()
     {
         using var ambiente = new Ambiente();
-        ambiente.Cadastrar(1);
+        ambiente.Cadastrar(1).Secoes[0].ComponenteTeorico0.IdentidadeComponente = Componente(14);
         var tela = Abrir(ambiente, 1, out var aberta);
         await Ambiente.Esperar(() => tela.PulsosAtuais == 650);
         var coleta = Stopwatch.StartNew();
@@ -89,6 +94,7 @@ public class TesteDeCalibracaoTests
 
         tela.ComandoPararTest.Execute(null);
         await ambiente.EsperarLinha("maquina: controlador de fluxo 2: 0 L/min");
+        await ambiente.EsperarLinha("maquina: ponte H 14: potência 100%, horário False, anti-horário True");
         await Ambiente.Esperar(() => tela.TestCompleted);
 
         tela.ComandoVoltar.Execute(null);
@@ -97,6 +103,31 @@ public class TesteDeCalibracaoTests
         tela.ComandoVoltar.Execute(null);
         await Ambiente.Esperar(() => aberta.IsCompleted);
         Assert.Equal(1, avisos);
+    }
+
+    /// <summary>
+    /// Left and opened again, the screen runs its test again; saving once the collection has
+    /// started stops the test as stopping does, and ends the collection.
+    /// </summary>
+    [Fact]
+    public async Task ReabertaColetaDeNovoESalvarDuranteAColetaEncerraAColeta()
+    {
+        using var ambiente = new Ambiente();
+        ambiente.Cadastrar(1);
+        var tela = Abrir(ambiente, 1, out var aberta);
+        await Ambiente.Esperar(() => tela.PulsosAtuais == 650);
+        tela.ComandoVoltar.Execute(null);
+        await Ambiente.Esperar(() => aberta.IsCompleted);
+        tela = Abrir(ambiente, 1, out _);
+        await Ambiente.Esperar(() => tela.PulsosAtuais == 650);
+        tela.ComandoIniciarTest.Execute(null);
+        await Ambiente.Esperar(() => tela.LitrosMedio == 20);
+
+        tela.ComandoSalvar.Execute(null);
+        await ambiente.EsperarLinha("maquina: controlador de fluxo 2: 0 L/min");
+        await Task.Delay(600);
+
+        Assert.Equal((byte)EstadoCalibracao.Finalizado, tela.EnumEstadoCalibracao);
     }
 
     /// <summary>

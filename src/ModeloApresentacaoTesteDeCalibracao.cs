@@ -598,12 +598,19 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
 
     /// <summary>
     /// Re-reads the full controller configuration first, so that only FlowmeterK changes when the
-    /// configuration is sent back whole.
+    /// configuration is sent back whole. A new K that is zero, negative or not a finite number
+    /// (no collection yet, or no collected volume) is not saved and shows the error popup.
     /// </summary>
     private async Task FuncaoComandoSalvarNewPulsos()
     {     
         if(DispositivoControlando == null) 
         {
+            return;
+        }
+
+        if (NewPulsos <= 0 || !float.IsFinite(NewPulsos))
+        {
+            ShowPopupZeroNegativo?.Execute(null);
             return;
         }
 

@@ -131,19 +131,31 @@ public class TesteDeCalibracaoTests
     }
 
     /// <summary>
-    /// Without a measured flow the new K is zero: the error dialog is shown.
+    /// The new K is zero before any collection and without a measured flow, and not a number when
+    /// the only collection is empty: adding a collection shows the error dialog for zero, saving
+    /// shows it for each and leaves the controller's K as it was.
     /// </summary>
     [Fact]
-    public async Task NovoKZeroMostraOErro()
+    public async Task NovoKZeroOuIndefinidoMostraOErroENaoESalvo()
     {
         using var ambiente = new Ambiente();
         ambiente.Cadastrar(1);
         var tela = Abrir(ambiente, 1, out _);
         await Ambiente.Esperar(() => tela.PulsosAtuais == 650);
+        int Avisos(string valor) => ambiente.Saida.ToString()
+            .Split("Error: Erro: O Valor de Pulsos Por Litros deu Negativo/Zero: " + valor + Environment.NewLine).Length - 1;
 
+        tela.ComandoSalvarNewPulsos.Execute(null);
+        await Ambiente.Esperar(() => Avisos("0") == 1);
+        tela.ComandoAddColeta.Execute(null);
+        await Ambiente.Esperar(() => float.IsNaN(tela.NewPulsos));
+        tela.ComandoSalvarNewPulsos.Execute(null);
+        await Ambiente.Esperar(() => Avisos("NaN") == 1);
         tela.MlColetado = 1500;
         tela.ComandoAddColeta.Execute(null);
+        await Ambiente.Esperar(() => Avisos("0") == 2);
 
-        await ambiente.EsperarLinha("Error: Erro: O Valor de Pulsos Por Litros deu Negativo/Zero: 0");
+        Assert.Equal(650, tela.PulsosAtuais);
+        Assert.Equal(650, ambiente.Maquina.ControladoresFluxo[Componente(2)].Configuracao.FlowmeterK);
     }
 }

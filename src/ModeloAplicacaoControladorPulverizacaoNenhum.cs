@@ -26,7 +26,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             ComandoAtual = new ComandoPulverizacaoPonteH();
             ComandoEditavel = ComandoAtual.Clone();
         }
-        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, (byte)0);
+        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, 0);
         public override ComandoPulverizacao ComandoPulverizacao => ComandoAtual;
 
         private ComandoPulverizacaoPonteH _ComandoAtual;

@@ -24,7 +24,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             ComandoAtual = new ComandoPulverizacaoPonteH();
             ComandoEditavel = ComandoAtual.Clone();
         }
-        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, (byte)1);
+        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, 1);
         public override ComandoPulverizacao ComandoPulverizacao => ComandoAtual;
 
         private ComandoPulverizacaoPonteH _ComandoAtual;
@@ -98,7 +98,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         /// </summary>
         private async Task<bool> AlterarStatusSecaoManual(object arg)
         {
-            if (arg is ConfiguracaoSecao secoe && Controlador != null && Controlador.StatusControlador.Status)
+            if (arg is ConfiguracaoSecao secao && Controlador != null && Controlador.StatusControlador.Status)
             {
                 // With two sections or fewer, every section is an edge, so any toggle is allowed.
                 if (!(StatusDasSessoes.Count > 2))
@@ -110,26 +110,26 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 {
                     // If the name is not found, the index is -1, no branch matches, and the method
                     // returns false.
-                    var indexSecoe = StatusDasSessoes.IndexOf(x => x.Nome == secoe.Nome);
-                    // secoe.Status is read as the new state, so true means turning the section on.
+                    var indiceSecao = StatusDasSessoes.IndexOf(x => x.Nome == secao.Nome);
+                    // secao.Status is read as the new state, so true means turning the section on.
                     // Example with 5 sections showing on,on,off,off,on: index 2 may turn on
                     // because index 1 is on... it may turn on because index 3 is off, which makes
                     // it an edge.
-                    if (secoe.Status)
+                    if (secao.Status)
                     {
                         // The first section may turn on when all sections are already on or when
                         // its neighbour is off.
-                        if (indexSecoe == 0 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[1].Status))
+                        if (indiceSecao == 0 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[indexSecoe - 1].Status))
+                        else if (indiceSecao == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[indiceSecao - 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe > 0 && indexSecoe < StatusDasSessoes.Count - 1 && (!StatusDasSessoes[indexSecoe - 1].Status || !StatusDasSessoes[indexSecoe + 1].Status))
+                        else if (indiceSecao > 0 && indiceSecao < StatusDasSessoes.Count - 1 && (!StatusDasSessoes[indiceSecao - 1].Status || !StatusDasSessoes[indiceSecao + 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;
@@ -139,17 +139,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                     {
                         // Turning off mirrors the rule for turning on. An edge may turn off when
                         // all sections are off or when its neighbour is on.
-                        if (indexSecoe == 0 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[1].Status))
+                        if (indiceSecao == 0 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[indexSecoe - 1].Status))
+                        else if (indiceSecao == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[indiceSecao - 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe > 0 && indexSecoe < StatusDasSessoes.Count - 1 && (StatusDasSessoes[indexSecoe - 1].Status || StatusDasSessoes[indexSecoe + 1].Status))
+                        else if (indiceSecao > 0 && indiceSecao < StatusDasSessoes.Count - 1 && (StatusDasSessoes[indiceSecao - 1].Status || StatusDasSessoes[indiceSecao + 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoPonteH>(arg).WithSync();
                             return true;

@@ -26,7 +26,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             ComandoEditavel = ComandoAtual.Clone();
         }
 
-        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, (byte)2);
+        public override IdentidadeTipoControlador IdentidadeTipoControlador => new IdentidadeTipoControlador(IdentidadeTipoAplicacao, 2);
         public override ComandoPulverizacao ComandoPulverizacao => ComandoAtual;
 
         private ComandoPulverizacaoTransistor _ComandoAtual;
@@ -99,7 +99,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         /// </summary>
         private async Task<bool> AlterarStatusSecaoManual(object arg)
         {
-            if (arg is ConfiguracaoSecao secoe && Controlador != null && Controlador.StatusControlador.Status)
+            if (arg is ConfiguracaoSecao secao && Controlador != null && Controlador.StatusControlador.Status)
             {
                 // With two sections or fewer, every section is an edge, so no check is needed.
                 if (!(StatusDasSessoes.Count > 2))
@@ -109,23 +109,23 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 }
                 else
                 {
-                    var indexSecoe = StatusDasSessoes.IndexOf(x => x.Nome == secoe.Nome);
-                    // True in secoe.Status means the requested new state is on. Example with 4
+                    var indiceSecao = StatusDasSessoes.IndexOf(x => x.Nome == secao.Nome);
+                    // True in secao.Status means the requested new state is on. Example with 4
                     // sections showing off,on,on,off: only index 0 or 3 may turn on, and only
                     // index 1 or 2 may turn off.
-                    if (secoe.Status)
+                    if (secao.Status)
                     {
-                        if (indexSecoe == 0 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[1].Status))
+                        if (indiceSecao == 0 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[indexSecoe - 1].Status))
+                        else if (indiceSecao == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => x.Status) || !StatusDasSessoes[indiceSecao - 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe > 0 && indexSecoe < StatusDasSessoes.Count - 1 && (!StatusDasSessoes[indexSecoe - 1].Status || !StatusDasSessoes[indexSecoe + 1].Status))
+                        else if (indiceSecao > 0 && indiceSecao < StatusDasSessoes.Count - 1 && (!StatusDasSessoes[indiceSecao - 1].Status || !StatusDasSessoes[indiceSecao + 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;
@@ -135,17 +135,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                     {
                         // Turning off is the mirror case. An edge may turn off if all sections are
                         // off or its neighbour is still on.
-                        if (indexSecoe == 0 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[1].Status))
+                        if (indiceSecao == 0 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[indexSecoe - 1].Status))
+                        else if (indiceSecao == StatusDasSessoes.Count - 1 && (StatusDasSessoes.All(x => !x.Status) || StatusDasSessoes[indiceSecao - 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;
                         }
-                        else if (indexSecoe > 0 && indexSecoe < StatusDasSessoes.Count - 1 && (StatusDasSessoes[indexSecoe - 1].Status || StatusDasSessoes[indexSecoe + 1].Status))
+                        else if (indiceSecao > 0 && indiceSecao < StatusDasSessoes.Count - 1 && (StatusDasSessoes[indiceSecao - 1].Status || StatusDasSessoes[indiceSecao + 1].Status))
                         {
                             await AlterarStatusSecao<AvisosPulverizacaoTransistor>(arg).WithSync();
                             return true;

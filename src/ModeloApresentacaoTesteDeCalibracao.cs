@@ -82,8 +82,8 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
 
     private IdentidadeTipoControlador identidadeTipoControlador = new IdentidadeTipoControlador();
     private IdentidadeComponente controladorFluxoPrincipal = new IdentidadeComponente();
-    private List<IdentidadeComponente> idValculas = new List<IdentidadeComponente>();
-    private IdentidadeComponente idValculaGeral = new IdentidadeComponente();
+    private List<IdentidadeComponente> idValvulas = new List<IdentidadeComponente>();
+    private IdentidadeComponente idValvulaGeral = new IdentidadeComponente();
     private float? litrosAtuais = 0f;
 
     public ModeloApresentacaoTesteDeCalibracao(
@@ -514,8 +514,8 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         LarguraAplicacao = (float)DispositivoControlando.Secoes.Sum(x => x.Largura.Value);
         // The valves are the ones the setup registers, the general one and one per section; one
         // that is not registered stays null and is skipped.
-        idValculaGeral = DispositivoControlando.ComponenteTeorico2.IdentidadeComponente;
-        idValculas = DispositivoControlando.Secoes.Select(x => x.ComponenteTeorico0.IdentidadeComponente).ToList();
+        idValvulaGeral = DispositivoControlando.ComponenteTeorico2.IdentidadeComponente;
+        idValvulas = DispositivoControlando.Secoes.Select(x => x.ComponenteTeorico0.IdentidadeComponente).ToList();
         var consultaControladoresFluxo = await Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo,null),CancellationToken.None);
         // The principal controller and its current K factor are set only when the query succeeds
         // with no warnings. Otherwise PulsosAtuais keeps its previous value.
@@ -683,7 +683,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
     {
         var obter = await Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, null)).WithSync();
         // Unlike OnRunStarting, this accepts the result whatever warnings come with it.
-        if (obter.TryGetValue(out ControladorFluxoIncremental[]? controladorFluxo, out var aaa))
+        if (obter.TryGetValue(out ControladorFluxoIncremental[]? controladorFluxo, out _))
         {
             controladorFluxo = controladorFluxo.OrderBy(x => x.Identidade.Valor).ToArray();
             if (identidadeTipoControlador.Valor == 2)
@@ -702,7 +702,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
     private async Task ObterComponentFluxo()
     {
         var obter = await Bus.Send(new ObterControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, controladorFluxoPrincipal, false, false)).WithSync();
-        if (obter.TryGetValue(out ControladorFluxoIncremental controladorFluxo, out var eee))
+        if (obter.TryGetValue(out ControladorFluxoIncremental controladorFluxo, out _))
         {
             PulsosAtuais = controladorFluxo.Configuracao.FlowmeterK;
         }
@@ -743,9 +743,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
             {
                 if (iniciarColeta)
                 {
-                    // The raw value 2 is written here, while the other states use the
-                    // EstadoCalibracao enum.
-                    EnumEstadoCalibracao = 2;
+                    EnumEstadoCalibracao = (byte)EstadoCalibracao.Coletando;
                     somaAcumulada += notification.StatusControladorFluxoIncremental.LitrosPorMinutoFiltrado;
                     contador++;
                 }
@@ -773,7 +771,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                     // The dose is L/min × 600 / (speed × width). For example, 20 L/min at a
                     // simulated speed of 8 and a width of 15 gives 12000 / 120 = 100. A zero speed
                     // or width makes the float division yield infinity rather than throw.
-                    DoseReal =(float)(60f * notification.StatusControladorFluxoIncremental.LitrosPorMinuto * 10 / (VelocidadeSimulada * LarguraAplicacao));
+                    DoseReal = 60f * notification.StatusControladorFluxoIncremental.LitrosPorMinuto * 10 / (VelocidadeSimulada * LarguraAplicacao);
                 }
                 // The error is a percentage of the theoretical dose, and it is positive when
                 // under-applying. For example, a theoretical 100 and a real 95 give 5 %. A
@@ -822,11 +820,11 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                         CancellationToken.None); 
                 }
 
-                if (idValculaGeral != null)  
+                if (idValvulaGeral != null)  
                 {
                     await EnviaComandoSaidaPonteH(
                         DispositivoControlando.Identidade.IdentidadeDispositivo, 
-                        idValculaGeral,
+                        idValvulaGeral,
                         false,
                         CancellationToken.None);
                 }
@@ -837,7 +835,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
 
                 if (DispositivoControlando.ComponenteMagneto1.IdentidadeComponente != null) 
                 {
-                    var aviso = await Bus.Send(
+                    await Bus.Send(
                         new AlterarComandoSaidaTransistor(
                             DispositivoControlando.Identidade.IdentidadeDispositivo, 
                             DispositivoControlando.ComponenteMagneto1.IdentidadeComponente, 
@@ -846,20 +844,20 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
 
                 if (DispositivoControlando.ComponenteMagneto2.IdentidadeComponente != null) 
                 {
-                    var aviso = await Bus.Send(
+                    await Bus.Send(
                         new AlterarComandoSaidaTransistor(
                             DispositivoControlando.Identidade.IdentidadeDispositivo, 
                             DispositivoControlando.ComponenteMagneto2.IdentidadeComponente, 
                             comandoTransistor)).WithSync(); 
                 }
 
-                if (idValculaGeral != null) 
+                if (idValvulaGeral != null) 
                 {
-                    var aviso = await Bus.Send(
+                    await Bus.Send(
                         new AlterarComandoSaidaTransistor(
                             DispositivoControlando.Identidade.IdentidadeDispositivo, 
-                            idValculaGeral, 
-                            new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados.ComandoSaidaTransistor(0))).WithSync();
+                            idValvulaGeral, 
+                            new ComandoSaidaTransistor(0))).WithSync();
                 }
             }
 
@@ -884,7 +882,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
             // MudarStatusSecao runs, because that method derives valve states from it.
             synchronizationContext.Send(_ =>
             {
-                EnumEstadoCalibracao = 3;
+                EnumEstadoCalibracao = (byte)EstadoCalibracao.Finalizado;
                 contador = 0;
                 somaAcumulada = 0;
                 LitrosAnterior = LitrosAtuais ?? 0;
@@ -944,7 +942,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         switch (identidadeTipoControlador.Valor)
         {
             case 1:
-                if (idValculaGeral != null) 
+                if (idValvulaGeral != null) 
                 {    
                     // When InverterValvula is set, the general valve is driven with the opposite
                     // polarity. A missing parameter counts as not inverted. Section valves are
@@ -955,9 +953,9 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                     {
                         valvGeral = !valvGeral;
                     }
-                    await EnviaComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculaGeral, valvGeral, cancellationToken).WithSync();
+                    await EnviaComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulaGeral, valvGeral, cancellationToken).WithSync();
                 }
-                foreach (var identidadeComponente in idValculas)
+                foreach (var identidadeComponente in idValvulas)
                 {
                     if (identidadeComponente != null) 
                     {
@@ -968,7 +966,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
             case 2:
                 // Transistor outputs take a duty value: 100 means on and 0 means off.
                 var comandoTransistor = new ComandoSaidaTransistor(TesteInicializado ? 100 : 0);
-                if (idValculaGeral != null) 
+                if (idValvulaGeral != null) 
                 {  
                     var invert = DispositivoControlando.Parametros.InverterValvula ?? false;
                     var valvGeral = TesteInicializado; 
@@ -976,13 +974,13 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
                     {
                         valvGeral = !valvGeral;
                     }
-                    var aviso = await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculaGeral, new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados.ComandoSaidaTransistor(valvGeral ? 100 : 0)), cancellationToken).WithSync();
+                    await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulaGeral, new ComandoSaidaTransistor(valvGeral ? 100 : 0)), cancellationToken).WithSync();
                 }
-                foreach (var identidadeComponente in idValculas)
+                foreach (var identidadeComponente in idValvulas)
                 {                  
                     if (identidadeComponente != null) 
                     { 
-                        var aviso = await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, identidadeComponente, comandoTransistor), cancellationToken).WithSync();
+                        await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, identidadeComponente, comandoTransistor), cancellationToken).WithSync();
                     }
                 }
                 break; 
@@ -999,7 +997,7 @@ public class ModeloApresentacaoTesteDeCalibracao : ModeloApresentacaoConfiguraca
         // Both commands use full output (100). The two flags choose the H-bridge direction, so
         // true and false drive the valve in opposite directions rather than simply removing power.
         var comandoSaidaPonteH = status ? new ComandoSaidaPonteH(100, true, false) : new ComandoSaidaPonteH(100, false, true);
-        var aviso = await Bus.Send(new AlterarComandoSaidaPonteH(identidade, identidadeComponente, comandoSaidaPonteH), cancellationToken).WithSync();
+        await Bus.Send(new AlterarComandoSaidaPonteH(identidade, identidadeComponente, comandoSaidaPonteH), cancellationToken).WithSync();
     }
 }
 #pragma warning restore CS1591

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex;
 using Solribex.Framework.Aplicacao.Messaging;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH;
@@ -36,8 +37,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         #region Args
 
         private IdentidadeComponente idControladorFluxoIncremental = new IdentidadeComponente();
-        private readonly List<IdentidadeComponente> idValculas = [];
-        private IdentidadeComponente idValculaGeral = new();
+        private readonly List<IdentidadeComponente> idValvulas = [];
+        private IdentidadeComponente idValvulaGeral = new();
         private readonly SynchronizationContext synchronizationContext;
         private DisposableContainer disposable;
         #endregion
@@ -106,7 +107,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
 
         public ObservableCollection<ConfiguracaoSecao> StatusDasSessoes { get; } = [];
 
-        public ModeloApresentacaoSimularVelocidade(Solribex.Framework.Aplicacao.Messaging.Bus bus, MessageDialog messageDialog, NavigationController navigationController, SynchronizationContext synchronizationContext) : base(bus, messageDialog, navigationController)
+        public ModeloApresentacaoSimularVelocidade(Bus bus, MessageDialog messageDialog, NavigationController navigationController, SynchronizationContext synchronizationContext) : base(bus, messageDialog, navigationController)
         {
             // All commands run through SynchronizedCommand with incoming and outgoing
             // synchronization.
@@ -344,7 +345,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
         #region CallBacks
         protected override async Task OnRunStarting(IdentidadeTipoControlador input)
         {
-            await TaskExtensions.WithSync(base.OnRunStarting(input));
+            await base.OnRunStarting(input).WithSync();
             if (this.IdControladorPulv != null && DispositivoControlando != null)
             {
                 var disposable = new DisposableContainer();
@@ -387,37 +388,37 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 // controller with the lowest identity on the device is used instead.
                 if (DispositivoControlando.ComponenteTeorico1.IdentidadeComponente == null || DispositivoControlando.ComponenteTeorico1.IdentidadeComponente.IdentidadeMicrocontrolador.Valor == 0)
                 {
-                    await TaskExtensions.WithSync(ObterComponentesParaLigarFluxo());
+                    await ObterComponentesParaLigarFluxo().WithSync();
                 }
                 else
                 {
                     idControladorFluxoIncremental = DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
                 }
-                this.idValculas.Clear();
+                this.idValvulas.Clear();
                 this.StatusDasSessoes.Clear();
                 // When the first section has a registered valve, all valves come from the
                 // registration. A section without one gets an empty identity, so the lists stay
                 // aligned with Secoes.
                 if (DispositivoControlando.Secoes[0].ComponenteTeorico0.IdentidadeComponente != null && DispositivoControlando.Secoes[0].ComponenteTeorico0.IdentidadeComponente.IdentidadeMicrocontrolador.Valor != 0)
                 {
-                    idValculaGeral = DispositivoControlando.ComponenteTeorico2.IdentidadeComponente ?? new IdentidadeComponente();
+                    idValvulaGeral = DispositivoControlando.ComponenteTeorico2.IdentidadeComponente ?? new IdentidadeComponente();
 
                     for (int i = 0; i < DispositivoControlando.Secoes.Count; i++)
                     {
-                        this.idValculas.Add(DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente ?? new IdentidadeComponente());
+                        this.idValvulas.Add(DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente ?? new IdentidadeComponente());
                         // Positions are numbered from 1, matching the section's displayed label.
-                        this.StatusDasSessoes.Add(new ConfiguracaoSecao((Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador)(byte)(i + 1), DispositivoControlando.Secoes[i].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
+                        this.StatusDasSessoes.Add(new ConfiguracaoSecao((LocalControlador)(i + 1), DispositivoControlando.Secoes[i].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
                     }
                 }
                 else if (IdControladorPulv.Valor == 1)
                 {
                     // H-bridge outputs are sorted by identity. Index 3 is the general valve and
                     // section valves start at index 4, clamped to the number of outputs returned.
-                    var results = await (Bus.Send(new ObterTodasSaidasPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, null))).NoSync();
-                    if (results.TryGetValue(out var saidas, out var avisos))
+                    var results = await Bus.Send(new ObterTodasSaidasPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, null)).NoSync();
+                    if (results.TryGetValue(out var saidas, out _))
                     {
                         saidas = [.. saidas.OrderBy(x => x.Identidade.Valor)];
-                        idValculaGeral = saidas[3].Identidade;
+                        idValvulaGeral = saidas[3].Identidade;
                         int max = DispositivoControlando.Secoes.Count + 4;
                         if (max > saidas.Length)
                         {
@@ -425,9 +426,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                         }
                         for (int i = 4; i < max; i++)
                         {
-                            this.idValculas.Add(saidas[i].Identidade);
+                            this.idValvulas.Add(saidas[i].Identidade);
                             // The section label and position are the output index plus one.
-                            this.StatusDasSessoes.Add(new ConfiguracaoSecao((Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador)(byte)(i + 1), DispositivoControlando.Secoes[i - 4].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
+                            this.StatusDasSessoes.Add(new ConfiguracaoSecao((LocalControlador)(i + 1), DispositivoControlando.Secoes[i - 4].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
                         }
                     }
                 }
@@ -435,11 +436,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 {
                     // Transistor outputs are sorted by identity. Index 1 is the general valve and
                     // section valves start at index 2, so the labels begin at 1.
-                    var results = await (Bus.Send(new ObterTodasSaidasTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, null))).NoSync();
-                    if (results.TryGetValue(out var saidas, out var avisos))
+                    var results = await Bus.Send(new ObterTodasSaidasTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, null)).NoSync();
+                    if (results.TryGetValue(out var saidas, out _))
                     {
                         saidas = [.. saidas.OrderBy(x => x.Identidade.Valor)];
-                        idValculaGeral = saidas[1].Identidade;
+                        idValvulaGeral = saidas[1].Identidade;
                         int max = DispositivoControlando.Secoes.Count + 2;
                         if (max > saidas.Length)
                         {
@@ -447,22 +448,22 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                         }
                         for (int i = 2; i < max; i++)
                         {
-                            this.idValculas.Add(saidas[i].Identidade);
+                            this.idValvulas.Add(saidas[i].Identidade);
                             // A section starts as open when its output power is above 50.
-                            this.StatusDasSessoes.Add(new ConfiguracaoSecao((Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador)(byte)(i - 1), DispositivoControlando.Secoes[i - 2].Largura, (i - 1).ToString(CultureInfo.InvariantCulture), saidas[i].Status.Potencia > 50, false));
+                            this.StatusDasSessoes.Add(new ConfiguracaoSecao((LocalControlador)(i - 1), DispositivoControlando.Secoes[i - 2].Largura, (i - 1).ToString(CultureInfo.InvariantCulture), saidas[i].Status.Potencia > 50, false));
                         }
                     }
                 }
                 // If no valve was found, every section gets an empty identity. This keeps
-                // StatusDasSessoes and idValculas the same length, which the index-based loops
+                // StatusDasSessoes and idValvulas the same length, which the index-based loops
                 // below rely on.
-                if (this.idValculas.Count == 0)
+                if (this.idValvulas.Count == 0)
                 {
-                    idValculaGeral = new IdentidadeComponente();
+                    idValvulaGeral = new IdentidadeComponente();
                     for (int i = 0; i < DispositivoControlando.Secoes.Count; i++)
                     {
-                        this.idValculas.Add(new IdentidadeComponente());
-                        this.StatusDasSessoes.Add(new ConfiguracaoSecao((Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador)(byte)(i + 1), DispositivoControlando.Secoes[i].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
+                        this.idValvulas.Add(new IdentidadeComponente());
+                        this.StatusDasSessoes.Add(new ConfiguracaoSecao((LocalControlador)(i + 1), DispositivoControlando.Secoes[i].Largura, (i + 1).ToString(CultureInfo.InvariantCulture), false, false));
                     }
                 }
             }
@@ -474,14 +475,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             // The parameterless command stops the flow controller before the screen closes.
             if (DispositivoControlando != null)
             {
-                await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())));
+                await Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())).WithSync();
             }
-            await TaskExtensions.WithSync(NavigationController.PopAsync(this));
+            await NavigationController.PopAsync(this).WithSync();
         }
 
         private async Task ObterComponentesParaLigarFluxo()
         {
-            var obter = await TaskExtensions.WithSync(Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, null)));
+            var obter = await Bus.Send(new ObterTodosControladoresFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, null)).WithSync();
             if (obter.TryGetValue(out var controladorFluxo, out _))
             {
                 controladorFluxo = [.. controladorFluxo.OrderBy(x => x.Identidade.Valor)];
@@ -555,7 +556,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 return;
             }
             // The set-dose button is enabled only after the controller accepts the new flow.
-            if (await TaskExtensions.WithSync(CalcularLitrosControladorFluxo(true)) == AvisosControladorFluxoIncremental.Ok)
+            if (await CalcularLitrosControladorFluxo(true).WithSync() == AvisosControladorFluxoIncremental.Ok)
             {
                 SetDoseEnabled = true;
             }
@@ -571,7 +572,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             // change to DoseTeoricaLt.
             SetDoseEnabled = false;
             if (SetDoseManualEnabled) return;
-            _ = await TaskExtensions.WithSync(CalcularLitrosControladorFluxo());
+            _ = await CalcularLitrosControladorFluxo().WithSync();
 
         }
 
@@ -588,7 +589,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             {
                 // Stopping sends the empty command and clears all readings, so stale values are
                 // not shown.
-                aviso = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())));
+                aviso = await Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, new ComandoControladorFluxoIncremental())).WithSync();
                 DoseRealLt = 0;
                 ErroDaDose = 0;
                 LitrosPorMinutoReal = 0;
@@ -600,17 +601,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 {
                     // Manual mode starts from zero flow. A non-float argument gives the empty
                     // command.
-                    aviso = await TaskExtensions.WithSync(FuncaoAlterarPotenciaManual(0));
+                    aviso = await FuncaoAlterarPotenciaManual(0).WithSync();
                 }
                 else
                 {
-                    aviso = await TaskExtensions.WithSync(CalcularLitrosControladorFluxo(true));
+                    aviso = await CalcularLitrosControladorFluxo(true).WithSync();
                 }
             }
             // On a controller failure the error is shown and the valves are left untouched.
             if (aviso != AvisosControladorFluxoIncremental.Ok)
             {
-                await TaskExtensions.WithSync(MessageDialog.ShowAsync(aviso.ToString(), "Error alterando controlador fluxo", EventLevel.Error));
+                await MessageDialog.ShowAsync(aviso.ToString(), "Error alterando controlador fluxo", EventLevel.Error).WithSync();
                 return;
             }
             if (IdControladorPulv.Valor == 2)
@@ -623,10 +624,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 {
                     statusGeral = !statusGeral;
                 }
-                var avisos = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculaGeral, new ComandoSaidaTransistor(statusGeral ? 100 : 0))));
-                for (byte i = 0; i < idValculas.Count; i++)
+                await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulaGeral, new ComandoSaidaTransistor(statusGeral ? 100 : 0))).WithSync();
+                for (byte i = 0; i < idValvulas.Count; i++)
                 {
-                    var avisoTeorico = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculas[i], new ComandoSaidaTransistor(Status ? 100 : 0))));
+                    var avisoTeorico = await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulas[i], new ComandoSaidaTransistor(Status ? 100 : 0))).WithSync();
                     // A section's shown state changes only when its command succeeded.
                     StatusDasSessoes[i].Status = avisoTeorico == AvisosSaidaTransistor.Ok ? Status : StatusDasSessoes[i].Status;
                 }
@@ -641,10 +642,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 }
                 // The two H-bridge flags are always opposite, which sets the direction for open or
                 // closed.
-                var avisos = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculaGeral, new ComandoSaidaPonteH(100, statusGeral, !statusGeral))));
-                for (byte i = 0; i < idValculas.Count; i++)
+                await Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulaGeral, new ComandoSaidaPonteH(100, statusGeral, !statusGeral))).WithSync();
+                for (byte i = 0; i < idValvulas.Count; i++)
                 {
-                    var avisoTeorico = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculas[i], new ComandoSaidaPonteH(100, Status, !Status))));
+                    var avisoTeorico = await Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulas[i], new ComandoSaidaPonteH(100, Status, !Status))).WithSync();
                     StatusDasSessoes[i].Status = avisoTeorico == AvisosSaidaPonteH.Ok ? Status : StatusDasSessoes[i].Status;
                 }
             }
@@ -660,17 +661,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             if (secao is ConfiguracaoSecao secaoSelecionada)
             {
                 // Ignores items that are not part of this screen's section list, since the index
-                // below addresses idValculas.
+                // below addresses idValvulas.
                 if (!StatusDasSessoes.Contains(secaoSelecionada))
                 {
                     return;
                 }
                 int index = StatusDasSessoes.IndexOf(secaoSelecionada);
-                bool stutus = !secaoSelecionada.Status;
+                bool novoStatus = !secaoSelecionada.Status;
 
                 if (IdControladorPulv.Valor == 2)
                 {
-                    var comando = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculas[index], new ComandoSaidaTransistor(stutus ? 100 : 0))));
+                    var comando = await Bus.Send(new AlterarComandoSaidaTransistor(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulas[index], new ComandoSaidaTransistor(novoStatus ? 100 : 0))).WithSync();
                     if (comando == AvisosSaidaTransistor.Ok)
                     {
                         StatusDasSessoes[index].Status = !StatusDasSessoes[index].Status;
@@ -678,7 +679,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 }
                 else if (IdControladorPulv.Valor == 1)
                 {
-                    var comando = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValculas[index], new ComandoSaidaPonteH(100, stutus, !stutus))));
+                    var comando = await Bus.Send(new AlterarComandoSaidaPonteH(DispositivoControlando.Identidade.IdentidadeDispositivo, idValvulas[index], new ComandoSaidaPonteH(100, novoStatus, !novoStatus))).WithSync();
                     if (comando == AvisosSaidaPonteH.Ok)
                     {
                         StatusDasSessoes[index].Status = !StatusDasSessoes[index].Status;
@@ -693,7 +694,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
 
                 // The flow is recomputed because in the uncalibrated case the width depends on
                 // which sections are open.
-                _ = await TaskExtensions.WithSync(CalcularLitrosControladorFluxo());
+                _ = await CalcularLitrosControladorFluxo().WithSync();
             }
         }
 
@@ -723,7 +724,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             // A flow of zero or less sends the parameterless command, the same one used to stop
             // the controller.
             var comandoControladorFluxoIncremental = LitrosPorMinutoTeorico > 0 ? new ComandoControladorFluxoIncremental(LitrosPorMinutoTeorico) : new ComandoControladorFluxoIncremental();
-            var aviso = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, comandoControladorFluxoIncremental), CancellationToken.None));
+            var aviso = await Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, comandoControladorFluxoIncremental), CancellationToken.None).WithSync();
             Debug.WriteLine($"{aviso.ToString()} Valor Litros: {LitrosPorMinutoTeorico}");
             return aviso;
         }
@@ -732,7 +733,6 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
 
         private async Task<AvisosControladorFluxoIncremental> FuncaoAlterarPotenciaManual(object porcentagem)
         {
-            AvisosControladorFluxoIncremental avisos;
             if (DispositivoControlando == null)
             {
                 return AvisosControladorFluxoIncremental.Erro_ControlNaoInstanciado;
@@ -742,8 +742,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             // sends the stop command.
             float teoricoLitros = (porcentagem is float value ? value : 0);
             var comandoControladorFluxoIncremental = teoricoLitros > 0 ? new ComandoControladorFluxoIncremental(teoricoLitros) : new ComandoControladorFluxoIncremental();
-            avisos = await TaskExtensions.WithSync(Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, comandoControladorFluxoIncremental)));
-            return avisos;
+            return await Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, idControladorFluxoIncremental, comandoControladorFluxoIncremental)).WithSync();
         }
         #endregion
 

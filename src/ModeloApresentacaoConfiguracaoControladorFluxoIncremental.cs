@@ -147,25 +147,24 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao {
 				ShowPopupSemComunicacao?.Execute(null);
 				return;
 			}
-			AvisosControladorFluxoIncremental avisos;
 			// A missing or zero microcontroller identity means no particular component is known,
 			// so every controller on the device is listed and the first one by identity is used.
 			if (DispositivoControlando.ComponenteTeorico1.IdentidadeComponente == null ||
 				DispositivoControlando.ComponenteTeorico1.IdentidadeComponente.IdentidadeMicrocontrolador.Valor == 0)
 			{
-				var countTemp = 0;
+				var tentativas = 0;
 				while (true)
 				{
-					var cstControladorFluxoIncremental = await Bus.Send(new ObterTodosControladoresFluxoIncremental(
+					var consultaControladoresFluxoIncremental = await Bus.Send(new ObterTodosControladoresFluxoIncremental(
 						DispositivoControlando.Identidade.IdentidadeDispositivo, null));
 
-					if (!cstControladorFluxoIncremental.TryGetValue(out var controladorFluxoInc, out avisos) ||
+					if (!consultaControladoresFluxoIncremental.TryGetValue(out var controladorFluxoInc, out _) ||
 						controladorFluxoInc.Length < 1)
 					{
 						await Task.Delay(1000);
 						// The counter is tested after each one-second wait, so five empty or
 						// failed reads happen before giving up, about five seconds in all.
-						if (countTemp++ > 3)
+						if (tentativas++ > 3)
 						{
 							// The property setters raise change notifications and the popup
 							// command is run, so both must happen on the captured context rather
@@ -203,7 +202,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao {
 				if (!(await Bus.Send(new ObterControladorFluxoIncremental(
 					DispositivoControlando.Identidade.IdentidadeDispositivo,
 					DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false)))
-					.TryGetValue(out var controladorFluxoInc, out avisos))
+					.TryGetValue(out var controladorFluxoInc, out _))
 				{
 					ShowPopupSemComunicacao?.Execute(null);
 					return;

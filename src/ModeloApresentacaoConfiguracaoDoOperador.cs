@@ -224,7 +224,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 return;
             }
 
-            int countTemp = 0;
+            int tentativas = 0;
             // With no component identity, or a microcontroller value of 0, every controller of the
             // device is queried and the lowest identity is taken; otherwise the known component is
             // queried once.
@@ -233,18 +233,18 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
             {
                 while (true)
                 {
-                    var cstControladorFluxoIncremental =
+                    var consultaControladoresFluxoIncremental =
                         await Bus.Send(new ObterTodosControladoresFluxoIncremental(
                             DispositivoControlando.Identidade.IdentidadeDispositivo, null)).NoSync();
 
 
-                    if (!cstControladorFluxoIncremental.TryGetValue(out ControladorFluxoIncremental[] controladorFluxo,
-                            out AvisosControladorFluxoIncremental avisosControlador) || controladorFluxo.Length < 1)
+                    if (!consultaControladoresFluxoIncremental.TryGetValue(out ControladorFluxoIncremental[] controladorFluxo,
+                            out _) || controladorFluxo.Length < 1)
                     {
                         // The failure check runs after the delay with a post-increment, so the
                         // popup comes after five failed tries, about five seconds.
                         await Task.Delay(1000).NoSync();
-                        if (countTemp++ > 3)
+                        if (tentativas++ > 3)
                         {
                             await ContextSwitcher.SwitchTo(this.synchronizationContext);
                             ShowPopupSemComunicacao?.Execute(null);
@@ -273,18 +273,18 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao
                 }
             }
 
-            var cstControladorFluxoIncrementyal =
+            var consultaControladorFluxoIncremental =
                 await Bus.Send(new ObterControladorFluxoIncremental(
                     DispositivoControlando.Identidade.IdentidadeDispositivo,
                     DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false)).NoSync();
 
-            if (cstControladorFluxoIncrementyal.TryGetValue(out ControladorFluxoIncremental c,
-                    out AvisosControladorFluxoIncremental a))
+            if (consultaControladorFluxoIncremental.TryGetValue(out ControladorFluxoIncremental controladorFluxoIncremental,
+                    out _))
             {
                 await ContextSwitcher.SwitchTo(this.synchronizationContext);
-                ConfiguracaoControladorFluxoIncremental = c.Configuracao.Clone();
-                this.configuracaoControladorFluxoIncrementalOriginal = c.Configuracao.Clone();
-                this.identidadeControladorFluxoIncremental = c.Identidade;
+                ConfiguracaoControladorFluxoIncremental = controladorFluxoIncremental.Configuracao.Clone();
+                this.configuracaoControladorFluxoIncrementalOriginal = controladorFluxoIncremental.Configuracao.Clone();
+                this.identidadeControladorFluxoIncremental = controladorFluxoIncremental.Identidade;
                 ConectadoEletronica = true;
             }
             else

@@ -426,18 +426,18 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
         }
 
         // Busca outras sessões do mesmo trabalho e acumula os indicadores de execução
-        var consultaListarApontamentoNaoSincronizado = new ObterTodasSessoesDeTrabalhoPorTrabalhoPorAplicacao(
+        var consultaSessoesDeTrabalho = new ObterTodasSessoesDeTrabalhoPorTrabalhoPorAplicacao(
             Controlador.Identidade.IdentidadeDispositivo,
             Controlador.ConfiguracaoControlador.SessaoDeTrabalho.IdentidadeTrabalhoPorAplicacaoApontado,
             0,
             100,
             false);
 
-        var consulta = await Bus.Send(consultaListarApontamentoNaoSincronizado).WithSync();
+        var consulta = await Bus.Send(consultaSessoesDeTrabalho).WithSync();
 
         // When the query fails, a warning is shown and the sums from the previous run stay as they
         // were.
-        if (!consulta.TryGetValue(out var sessaoTrabalho, out var aviso))
+        if (!consulta.TryGetValue(out var listaSessoesDeTrabalho, out var aviso))
         {
             await this.MessageDialog.ShowAsync(
                 "Sessões de trabalho não encontradas " + aviso.ToString()).WithSync();
@@ -467,9 +467,9 @@ public abstract class ModeloAplicacaoControladorPulverizacao : ModeloAplicacaoCo
             ProdutoAplicado = 0
         };
 
-        var sessaoesDeTrabalho = sessaoTrabalho.Itens.ToArray();
+        var sessoesDeTrabalho = listaSessoesDeTrabalho.Itens.ToArray();
 
-        foreach (var sessaoDeTrabalho in sessaoesDeTrabalho)
+        foreach (var sessaoDeTrabalho in sessoesDeTrabalho)
         {
             // The current session is skipped because its values come through Indicadores. Counting
             // it here would add it twice on screen.

@@ -16,27 +16,27 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Pulverizacao;
 /// Screen model for a spraying controller's configuration, bound to the application model it is
 /// given.
 /// </summary>
-public class ModeloApresentacaoConfiguracaoPulverizacao<TConfig0> :
+public class ModeloApresentacaoConfiguracaoPulverizacao<TModeloAplicacao> :
     ModeloApresentacaoConfiguracaoControlador
-    where TConfig0 : ModeloAplicacaoControladorPulverizacao
+    where TModeloAplicacao : ModeloAplicacaoControladorPulverizacao
 {
     public ModeloApresentacaoConfiguracaoPulverizacao
     (
         Bus bus,
         MessageDialog messageDialog,
-        System.Threading.SynchronizationContext synchronizatonContext,
+        System.Threading.SynchronizationContext synchronizationContext,
         NavigationController navigationController,
-        TConfig0 modeloAplicacaoControladorPulverizacao) :
+        TModeloAplicacao modeloAplicacaoControladorPulverizacao) :
         base
         (
             bus,
             messageDialog,
-            synchronizatonContext,
+            synchronizationContext,
             navigationController
         ) =>
         ModeloAplicacaoControladorPulverizacao = modeloAplicacaoControladorPulverizacao;
 
-    public TConfig0 ModeloAplicacaoControladorPulverizacao {get;}
+    public TModeloAplicacao ModeloAplicacaoControladorPulverizacao {get;}
 
     /// <summary>
     /// Completes synchronously: the command is invoked without awaiting any work it starts.

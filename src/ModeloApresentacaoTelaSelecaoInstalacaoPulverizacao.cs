@@ -38,7 +38,7 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
     /// This holds a default identity until OnRunStarting replaces it with the run input. A push
     /// made before the run starts would pass this default.
     /// </summary>
-    private IdentidadeTipoControlador identidadesTiposControlador = new IdentidadeTipoControlador();
+    private IdentidadeTipoControlador identidadeTipoControlador = new IdentidadeTipoControlador();
 
 
     public ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao(
@@ -63,13 +63,13 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
         // The navigation commands are built from Func<Task>, so SynchronizedCommand receives the
         // push task. Back and the spraying setup button are built from plain Actions, so it
         // receives no task from them.
-        ComandoVoltar = new SynchronizedCommand(new Action(this.Voltar));
-        BtnConfigPulverizacao = new SynchronizedCommand(new Action(FuncaoBtnConfigPulverizacao));
-        BtnConfigFLuxoIncremntal = new SynchronizedCommand(new Func<Task>(FuncaoBtnConfigControladorFLuxoIncremental));
-        BtnConfigOperador = new SynchronizedCommand(new Func<Task>(FuncaoBtnConfigControladorFLuxoOperador));
-        BtnSimularTrabalho = new SynchronizedCommand(new Func<Task>(FuncaoBtnConfigSimularTrabalho));
-        BtnTesteCalibracao = new SynchronizedCommand(new Func<Task>(FuncaoBtnTesteCalibracao));
-        BtnSessao = new SynchronizedCommand(new Func<Task>(FuncaoBtnSessao));
+        ComandoVoltar = new SynchronizedCommand(this.Voltar);
+        BtnConfigPulverizacao = new SynchronizedCommand(FuncaoBtnConfigPulverizacao);
+        BtnConfigFLuxoIncremntal = new SynchronizedCommand(FuncaoBtnConfigControladorFLuxoIncremental);
+        BtnConfigOperador = new SynchronizedCommand(FuncaoBtnConfigOperador);
+        BtnSimularTrabalho = new SynchronizedCommand(FuncaoBtnConfigSimularTrabalho);
+        BtnTesteCalibracao = new SynchronizedCommand(FuncaoBtnTesteCalibracao);
+        BtnSessao = new SynchronizedCommand(FuncaoBtnSessao);
 
     }
 
@@ -152,7 +152,7 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
     {
         // Every command pushes the identity stored here, so all setup screens opened from this
         // menu see the controller this screen was run with.
-        this.identidadesTiposControlador = input;
+        this.identidadeTipoControlador = input;
         return Task.CompletedTask;
     }
     /// <summary>
@@ -176,7 +176,7 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
     {
         // async void like Voltar, since this button is also built from a plain Action. Only the
         // H-bridge (1) and transistor (2) types have a configuration screen; others do nothing.
-        switch (this.identidadesTiposControlador.Valor)
+        switch (this.identidadeTipoControlador.Valor)
         {
             case 1:
                 _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoPulverizacaoPonteH.Create(), Void.Value).WithSync();
@@ -191,28 +191,28 @@ public class ModeloApresentacaoTelaSelecaoInstalacaoPulverizacao : PresentationM
     {
         // Factory Create is called on every press, so each push gets a presenter of its own. The
         // push result is discarded.
-        _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoControladorFluxoIncremental.Create(), this.identidadesTiposControlador).WithSync();
+        _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoControladorFluxoIncremental.Create(), this.identidadeTipoControlador).WithSync();
     }
 
-    private async Task FuncaoBtnConfigControladorFLuxoOperador()
+    private async Task FuncaoBtnConfigOperador()
     {
-        _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoDoOperador.Create(), this.identidadesTiposControlador).WithSync();
+        _ = await this.navigationController.PushAsync(this.factoryApresentacaoConfiguracaoDoOperador.Create(), this.identidadeTipoControlador).WithSync();
     }
 
     private async Task FuncaoBtnConfigSimularTrabalho()
     {
-        _ = await this.navigationController.PushAsync(this.factoryApresentacaoSimularVelocidade.Create(), this.identidadesTiposControlador).WithSync();
+        _ = await this.navigationController.PushAsync(this.factoryApresentacaoSimularVelocidade.Create(), this.identidadeTipoControlador).WithSync();
     }
 
     private async Task FuncaoBtnSessao()
     {
         // The section setup screen takes an array of identities, so the single identity is wrapped
         // in a one-element array.
-        _ = await this.navigationController.PushAsync(this.fabricaApresentacaoConfiguracaoSecao.Create(), new[]{this.identidadesTiposControlador}).WithSync();
+        _ = await this.navigationController.PushAsync(this.fabricaApresentacaoConfiguracaoSecao.Create(), new[]{this.identidadeTipoControlador}).WithSync();
     }
 
     private async Task FuncaoBtnTesteCalibracao()
     {
-        _ = await this.navigationController.PushAsync(this.factoryApresentacaoTesteDeCalibracao.Create(), this.identidadesTiposControlador).WithSync();
+        _ = await this.navigationController.PushAsync(this.factoryApresentacaoTesteDeCalibracao.Create(), this.identidadeTipoControlador).WithSync();
     }
 }
